@@ -124,15 +124,15 @@ namespace DynamicAudioXnaTest
                         mevent.DeltaTime = time;
                         index += (4 - (4 - timebytecount));
                         byte statusbyte = ByteArray[index];
-                        int channel = GetChannel(statusbyte); // GET CHANNEL HERE
                         if (statusbyte < 0x80)
                         {
                             statusbyte = laststatusbyte;
                             index--;
                         }
+                        int channel = GetChannel(statusbyte); // GET CHANNEL HERE
+                        laststatusbyte = statusbyte;
                         if (statusbyte != 0xff) // skip for meta events
                             statusbyte = (byte)(statusbyte & 0xf0);
-                        laststatusbyte = statusbyte;
                         switch (statusbyte)
                         {
                             case 0x80: // Note Off
@@ -204,7 +204,7 @@ namespace DynamicAudioXnaTest
                                 {
                                     case 0x00: // Sequence Number
                                         mevent.MidiMetaEvent = MidiMetaEvents.Sequence_Number;
-                                        ++index;
+                                        index += ByteArray[index + 1] + 2;
                                         break;
                                     case 0x01: // Text Event
                                         mevent.MidiMetaEvent = MidiMetaEvents.Text_Event;
@@ -257,6 +257,10 @@ namespace DynamicAudioXnaTest
                                             mevent.Parameters[0] = str;
                                         }
                                         break;
+                                    case 0x07: // Cue Point
+                                        mevent.MidiMetaEvent = MidiMetaEvents.Cue_Point;
+                                        index += ByteArray[index + 1] + 2;
+                                        break;
                                     case 0x20: // Midi Channel Prefix Assignment
                                         mevent.MidiMetaEvent = MidiMetaEvents.Midi_Channel_Prefix_Assignment;
                                         ++index;
@@ -284,6 +288,10 @@ namespace DynamicAudioXnaTest
                                         uint posibletempo = BitConverter.ToUInt32(tmp, 0);
                                         mevent.Parameters[0] = posibletempo;
                                         break;
+                                    case 0x54: // SMPTE Offset
+                                        mevent.MidiMetaEvent = MidiMetaEvents.Smpte_Offset;
+                                        index += ByteArray[index + 1] + 2;
+                                        break;
                                     case 0x58: // Time Signature
                                         mevent.MidiMetaEvent = MidiMetaEvents.Time_Signature;
                                         ++index;
@@ -309,6 +317,10 @@ namespace DynamicAudioXnaTest
                                             for (int f = 0; f < data.Length; f++)
                                                 data[f] = ByteArray[index++];
                                         }
+                                        break;
+                                    default: // any other meta event
+                                        mevent.MidiMetaEvent = MidiMetaEvents.Unknown;
+                                        index += ByteArray[index + 1] + 2;
                                         break;
                                 }
                                 break;

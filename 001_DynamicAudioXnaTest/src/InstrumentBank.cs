@@ -14,6 +14,10 @@ namespace DynamicAudioXnaTest
         private Instrument[] InstrumentList;
         private int MaxSoundInstances;
 
+        // How many melodic (-Basic, -NoLoop) and drum (-Drum) instruments the bank loaded last holds.
+        public static int InstrumentBankSize { get; private set; }
+        public static int DrumBankSize { get; private set; }
+
         public InstrumentBank(string BankFile, int maxpoly)
         {
             if (maxpoly < 1)
@@ -29,15 +33,17 @@ namespace DynamicAudioXnaTest
             for (int i = 0; i < Set.Length; i++)
             {
                 if (Set[i].Contains("-Basic"))
-                    InstrumentList[i] = new BasicInstrument(FileDirectory + "\\"
-                        + Set[i].Replace("-Basic", "").TrimEnd() + "\\info.txt");
+                    InstrumentList[i] = new BasicInstrument(Path.Combine(FileDirectory,
+                        Set[i].Replace("-Basic", "").TrimEnd(), "info.txt"));
                 else if (Set[i].Contains("-Drum"))
-                    InstrumentList[i] = new DrumInstrument(FileDirectory + "\\"
-                        + Set[i].Replace("-Drum", "").TrimEnd() + "\\info.txt");
+                    InstrumentList[i] = new DrumInstrument(Path.Combine(FileDirectory,
+                        Set[i].Replace("-Drum", "").TrimEnd(), "info.txt"));
                 else if (Set[i].Contains("-NoLoop"))
-                    InstrumentList[i] = new NonLoopingInstrument(FileDirectory + "\\"
-                        + Set[i].Replace("-NoLoop", "").TrimEnd() + "\\info.txt");
+                    InstrumentList[i] = new NonLoopingInstrument(Path.Combine(FileDirectory,
+                        Set[i].Replace("-NoLoop", "").TrimEnd(), "info.txt"));
             }
+            DrumBankSize = InstrumentList.Count(instrument => instrument is DrumInstrument);
+            InstrumentBankSize = InstrumentList.Count(instrument => instrument != null) - DrumBankSize;
 
             NoteOnList =
                 new Dictionary<int, Dictionary<int, List<SoundEffectInstance>>>();

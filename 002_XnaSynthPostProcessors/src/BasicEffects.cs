@@ -22,12 +22,15 @@ namespace XnaSynth.PostProcessors
                 // them. Each channel needs at least two samples, or indexing throws.
                 float start = (buffer[channelCount, 0] + buffer[channelCount, 1]) / 2;
                 float end = (buffer[channelCount, position] + buffer[channelCount, position - 1]) / 2;
+                float previous = buffer[channelCount, 0];
                 for (int count = 1; count < position; count++)
                 {
-                    // This runs in place, so count - 1 already holds its smoothed value. For
+                    // This runs in place, so the unsmoothed left neighbour is kept in previous. For
                     // 0,3,6,9 the result is 1.5,3,6,7.5.
+                    float current = buffer[channelCount, count];
                     buffer[channelCount, count]
-                        = (buffer[channelCount, count - 1] + buffer[channelCount, count] + buffer[channelCount, count + 1]) / 3;
+                        = (previous + current + buffer[channelCount, count + 1]) / 3;
+                    previous = current;
                 }
                 buffer[channelCount, 0] = start;
                 buffer[channelCount, position] = end;

@@ -5,7 +5,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using CompactMidiFramework;
+using static DynamicAudioXnaTest.CompactMidiFramework;
+using DynamicAudioXnaTest;
 using YetAnotherXnaSynth.Synthesizer;
 
 
@@ -74,7 +75,7 @@ namespace YetAnotherXnaSynth.Sequencer
         public void Stop()
         {
             playing = false;
-            
+            SequenceThread?.Join();
         }
 
         void SequencingThreadWorker()
@@ -87,8 +88,8 @@ namespace YetAnotherXnaSynth.Sequencer
             
             while (E != null)
             {
-                // Stop only clears the flag, and this check runs only between events, so a pending
-                // wait finishes before all notes are silenced.
+                // Stop clears the flag, which also ends a pending wait, and waits for this thread
+                // to silence all notes.
                 if (!playing)
                 {
                     synth.NoteOffAll();
@@ -167,7 +168,7 @@ namespace YetAnotherXnaSynth.Sequencer
 
             STimer.Start();
 
-            while (STimer.ElapsedMilliseconds < m_secs)
+            while (playing && STimer.ElapsedMilliseconds < m_secs)
             {
                 Thread.Sleep(1);
             }
@@ -186,7 +187,7 @@ namespace YetAnotherXnaSynth.Sequencer
 
             // Busy-spins without sleeping for finer timing, keeping a CPU core busy for the whole
             // wait.
-            while (STimer.ElapsedMilliseconds < m_secs)
+            while (playing && STimer.ElapsedMilliseconds < m_secs)
             {
                
             }
