@@ -60,6 +60,17 @@ public class SynthTests
     }
 
     [Fact]
+    public void OldestVoiceGivesWayPastThePolyphony()
+    {
+        // Past 256 voices at once XNA throws InstancePlayLimitException.
+        var synth = new YetAnotherXnaSynth.Synthesizer.Synthesizer(Bank, 255);
+        synth.Start();
+        for (int note = 0; note < 300; note++)
+            synth.NoteOn(note % 128, 1, 0, 0, note / 128);
+        synth.NoteOffAll();
+    }
+
+    [Fact]
     public void MainPlaysTheFileToItsEnd()
     {
         Assert.Equal(1, Program.Main(new string[0]));
@@ -72,7 +83,7 @@ public class SynthTests
     [Fact]
     public void PreciseTimingPlaysTheFileToItsEnd()
     {
-        var sequencer = new MidiSequencer(new YetAnotherXnaSynth.Synthesizer.Synthesizer(Bank, 256));
+        var sequencer = new MidiSequencer(new YetAnotherXnaSynth.Synthesizer.Synthesizer(Bank, 255));
         Assert.True(sequencer.LoadMidiFile(File.OpenRead(Example)));
         sequencer.PreciseTimingEnabled = true;
         AssertTempo(Play(sequencer));
@@ -81,7 +92,7 @@ public class SynthTests
     [Fact]
     public void StopThenPlayPlaysTheWholeFileAgain()
     {
-        var sequencer = new MidiSequencer(new YetAnotherXnaSynth.Synthesizer.Synthesizer(Bank, 256));
+        var sequencer = new MidiSequencer(new YetAnotherXnaSynth.Synthesizer.Synthesizer(Bank, 255));
         Assert.True(sequencer.LoadMidiFile(File.OpenRead(Example)));
         sequencer.Play();
         Thread.Sleep(500);

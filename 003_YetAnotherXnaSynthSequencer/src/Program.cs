@@ -15,8 +15,9 @@ namespace YetAnotherXnaSynth
                 Console.WriteLine("Usage: YetAnotherXnaSynth <bank file> <MIDI file>");
                 return 1;
             }
-            // 256 voices, the most that XNA plays here at once.
-            MidiSequencer sequencer = new MidiSequencer(new Synthesizer.Synthesizer(args[0], 256));
+            // XNA plays at most 256 voices here at once, and a voice that gives way is freed only at
+            // the next note: 255 leaves room for the note that takes its place.
+            MidiSequencer sequencer = new MidiSequencer(new Synthesizer.Synthesizer(args[0], 255));
             if (!sequencer.LoadMidiFile(File.OpenRead(args[1])))
             {
                 Console.WriteLine(args[1] + " could not be read as MIDI.");
