@@ -1,4 +1,3 @@
-using System;
 using DynamicAudioXnaTest;
 using Microsoft.Xna.Framework;
 
