@@ -59,7 +59,7 @@ public class MidiTests
         Assert.Equal(new uint[] { 0, 0, 0, 0, 0, 96, 128, 0, 0 }, events.Select(e => e.DeltaTime));
         Assert.Equal(Midi.MidiMetaEvents.Tempo, events[0].MidiMetaEvent);
         Assert.Equal(Midi.MidiEvents.Note_On, events[5].MidiChannelEvent);
-        Assert.Equal(2ul, midi.Tracks[0].NotesPlayed);
+        Assert.Equal(1ul, midi.Tracks[0].NotesPlayed);
         Assert.Equal(224, midi.Tracks[0].TotalTime);
     }
 

@@ -157,7 +157,8 @@ namespace DynamicAudioXnaTest
                                     mevent.Parameters[2] = mevent.Parameter2;
                                     if (mevent.Parameter2 == 0) // vel=0 = note off
                                         mevent.MidiChannelEvent = MidiEvents.Note_Off;
-                                    tracks[i].NotesPlayed++;
+                                    else
+                                        tracks[i].NotesPlayed++;
                                 }
                                 break;
                             case 0xa0: // Note Aftertouch (Key pressure)

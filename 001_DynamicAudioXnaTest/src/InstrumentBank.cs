@@ -27,7 +27,8 @@ namespace DynamicAudioXnaTest
             MaxSoundInstances = maxpoly;
 
             // LoadBank
-            string[] Set = File.ReadAllLines(BankFile);
+            string[] Set = File.ReadAllLines(BankFile).Where(line =>
+                line.Contains("-Basic") || line.Contains("-Drum") || line.Contains("-NoLoop")).ToArray();
             InstrumentList = new Instrument[Set.Length];
             string FileDirectory = Path.GetDirectoryName(BankFile);
             for (int i = 0; i < Set.Length; i++)
