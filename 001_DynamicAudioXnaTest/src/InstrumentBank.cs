@@ -44,7 +44,7 @@ namespace DynamicAudioXnaTest
                         Set[i].Replace("-NoLoop", "").TrimEnd(), "info.txt"));
             }
             DrumBankSize = InstrumentList.Count(instrument => instrument is DrumInstrument);
-            InstrumentBankSize = InstrumentList.Count(instrument => instrument != null) - DrumBankSize;
+            InstrumentBankSize = InstrumentList.Length - DrumBankSize;
 
             NoteOnList =
                 new Dictionary<int, Dictionary<int, List<SoundEffectInstance>>>();
