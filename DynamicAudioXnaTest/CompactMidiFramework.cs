@@ -120,9 +120,8 @@ namespace DynamicAudioXnaTest
                     {
                         MidiEvent mevent = new MidiEvent();
                         ushort timebytecount = 0;
-                        uint time = GetTime(BitConverter.ToUInt32(ByteArray, index), out timebytecount);
-                        mevent.DeltaTime = time;
-                        index += (4 - (4 - timebytecount));
+                        mevent.DeltaTime = GetTime(BitConverter.ToUInt32(ByteArray, index), out timebytecount);
+                        index += timebytecount;
                         byte statusbyte = ByteArray[index];
                         if (statusbyte < 0x80)
                         {
@@ -286,8 +285,7 @@ namespace DynamicAudioXnaTest
                                         byte[] tmp = new byte[4];
                                         for (int j = 0; j < 4; j++)
                                             tmp[3 - j] = bytearray[j];
-                                        uint posibletempo = BitConverter.ToUInt32(tmp, 0);
-                                        mevent.Parameters[0] = posibletempo;
+                                        mevent.Parameters[0] = BitConverter.ToUInt32(tmp, 0);
                                         break;
                                     case 0x54: // SMPTE Offset
                                         mevent.MidiMetaEvent = MidiMetaEvents.Smpte_Offset;
@@ -314,7 +312,7 @@ namespace DynamicAudioXnaTest
                                             mevent.MidiMetaEvent = MidiMetaEvents.Sequencer_Specific_Event;
                                             ++index; // = 7f
                                             mevent.Parameters[4] = ByteArray[index++];
-                                            byte[] data = new byte[(byte)ByteArray[index - 1]];
+                                            byte[] data = new byte[ByteArray[index - 1]];
                                             for (int f = 0; f < data.Length; f++)
                                                 data[f] = ByteArray[index++];
                                         }
