@@ -63,7 +63,7 @@ namespace DynamicAudioXnaTest
                     foreach (List<SoundEffectInstance> bank in playing.Values)
                         bank.Remove(tmp);
             }
-            SoundEffectInstance note = InstrumentList[Instrument].CreateInstance(Note, (float)Velocity / 127.0f);
+            SoundEffectInstance note = InstrumentList[Instrument].CreateInstance(Note, (float)Velocity / CompactMidiFramework.Midi.MidiParameterConstants.Max_Velocity);
             NoteOnRefList.Add(note);
             if (NoteOnList.ContainsKey(Instrument))
             {

@@ -132,7 +132,7 @@ namespace YetAnotherXnaSynth.Sequencer
                     case Midi.MidiEvents.Note_On:
                         #region note on event
                         // Velocity 0 to 127 is scaled to 0.0 to 1.0 volume.
-                        synth.NoteOn(Event.Parameter1, (float)Event.Parameter2 / 127.0f, 0, currentPrograms[Event.Channel], Event.Channel);
+                        synth.NoteOn(Event.Parameter1, (float)Event.Parameter2 / Midi.MidiParameterConstants.Max_Velocity, 0, currentPrograms[Event.Channel], Event.Channel);
                         #endregion
                         break;
                     case Midi.MidiEvents.Note_Off:

@@ -28,7 +28,7 @@ namespace YetAnotherXnaSynth.Synthesizer
             FrameworkDispatcher.Update();
             int instrument = channel == 9 ? InstrumentBank.InstrumentBankSize + program : program;
             noteInstruments[channel, note] = instrument;
-            bank.NoteOn(instrument, note, (int)(volume * 127.0f));
+            bank.NoteOn(instrument, note, (int)(volume * CompactMidiFramework.Midi.MidiParameterConstants.Max_Velocity));
         }
 
         public void NoteOff(int note, int channel)
