@@ -55,7 +55,7 @@ namespace DynamicAudioXnaTest
         {
             if (NoteOnRefList.Count >= MaxSoundInstances)
             {
-                SoundEffectInstance tmp = NoteOnRefList.ElementAt(0);
+                SoundEffectInstance tmp = NoteOnRefList[0];
                 tmp.Stop(true);
                 tmp.Dispose();
                 NoteOnRefList.Remove(tmp);

@@ -164,7 +164,7 @@ namespace YetAnotherXnaSynth.Sequencer
             // Ticks to milliseconds: ticks * 60000 / (BPM * ticks per beat). At 120 BPM and 480
             // ticks per beat, 480 ticks give 1000 ms. The cast to int drops any fraction, so each
             // wait can end up to 1 ms short.
-            int m_secs = (int)((DeltaTime) * (1000.0 * (60.0 / ((int)_MidiFile.BeatsPerMinute * _MidiFile.MidiInfo.DeltaTiming))));
+            int m_secs = (int)(DeltaTime * (1000.0 * (60.0 / ((int)_MidiFile.BeatsPerMinute * _MidiFile.MidiInfo.DeltaTiming))));
 
             STimer.Start();
 
@@ -179,7 +179,7 @@ namespace YetAnotherXnaSynth.Sequencer
         private void PreciseWait(uint DeltaTime)
         {
             if (DeltaTime == 0) return;
-            int m_secs = (int)((DeltaTime) * (1000.0 * (60.0 / ((int)_MidiFile.BeatsPerMinute * _MidiFile.MidiInfo.DeltaTiming))));
+            int m_secs = (int)(DeltaTime * (1000.0 * (60.0 / ((int)_MidiFile.BeatsPerMinute * _MidiFile.MidiInfo.DeltaTiming))));
 
             STimer.Start();
 
